@@ -51,6 +51,73 @@ public abstract class BrowserTest(AppFixture app) : IAsyncLifetime
         return email;
     }
 
+    /// <summary>
+    /// Picks an option of the MudSelect whose label is given.
+    /// </summary>
+    protected async Task Choose(string label, string option)
+    {
+        await Page.Locator("div.mud-select").Filter(new() { Has = Page.Locator("label", new() { HasText = label }) }).First.ClickAsync();
+        await Page.Locator(".mud-popover-open .mud-list-item", new() { HasText = option }).First.ClickAsync();
+    }
+
+    protected async Task AddGroup(string name, string key)
+    {
+        await Page.GotoAsync("/groups/add");
+        await Field("Name").FillAsync(name);
+        await Field("Encryption key").FillAsync(key);
+        await Field("Confirm encryption key").FillAsync(key);
+        await Button("Submit").ClickAsync();
+        await Expect(Page).ToHaveURLAsync(App.BaseUrl + "/groups");
+    }
+
+    protected async Task AddItem(string label, string password, string key, string? group = null)
+    {
+        await Page.GotoAsync("/add");
+        if (group != null)
+        {
+            await Choose("Group", group);
+        }
+        await Field("Encryption key").FillAsync(key);
+        await Field("UserName").FillAsync(label.ToLowerInvariant());
+        await Field("Password").FillAsync(password);
+        await Field("Label").FillAsync(label);
+        await Button("Submit").ClickAsync();
+        await Expect(Page).ToHaveURLAsync(App.BaseUrl + "/");
+    }
+
+    /// <summary>
+    /// The list's card of the item with the label.
+    /// </summary>
+    protected ILocator Card(string label) => Page.Locator(".mud-card").Filter(new() { HasText = label });
+
+    /// <summary>
+    /// Shows an item's password on the list, typing the key when the dialog asks for it.
+    /// </summary>
+    protected async Task Reveal(string label, string? key)
+    {
+        await Card(label).Locator("button").Nth(1).ClickAsync();
+        if (key != null)
+        {
+            await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(key);
+            await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        }
+    }
+
+    /// <summary>
+    /// Opens the list and searches once the page has loaded its groups; a click before that is
+    /// ignored by the page.
+    /// </summary>
+    protected async Task Search(string text = "")
+    {
+        await Page.GotoAsync("/");
+        await Page.GetByText("Click Search to load data.").WaitForAsync();
+        await Field("Search text").FillAsync(text);
+        await Button("Search").ClickAsync();
+    }
+
+    protected async Task ExpectClipboard(string text) =>
+        await Page.WaitForFunctionAsync("text => navigator.clipboard.readText().then(value => value === text)", text);
+
     protected ILocator Field(string label) => Page.GetByLabel(label, new() { Exact = true });
 
     protected ILocator Button(string name) => Page.GetByRole(AriaRole.Button, new() { Name = name });
