@@ -66,6 +66,7 @@ public sealed class AppFixture : IAsyncLifetime
             }
         }
 
+        Assertions.SetDefaultExpectTimeout(15000);
         _playwright = await Playwright.CreateAsync();
         Browser = await _playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
         {

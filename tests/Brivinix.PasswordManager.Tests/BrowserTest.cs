@@ -46,9 +46,14 @@ public abstract class BrowserTest(AppFixture app) : IAsyncLifetime
     protected async Task<string> SignedInUser(string key = "personal-key")
     {
         var email = await App.CreateUser(key);
+        await SignIn(email);
+        return email;
+    }
+
+    protected async Task SignIn(string email)
+    {
         await LogIn(email);
         await Expect(Page.GetByText("Logout")).ToBeVisibleAsync();
-        return email;
     }
 
     /// <summary>
@@ -113,6 +118,34 @@ public abstract class BrowserTest(AppFixture app) : IAsyncLifetime
         await Page.GetByText("Click Search to load data.").WaitForAsync();
         await Field("Search text").FillAsync(text);
         await Button("Search").ClickAsync();
+    }
+
+    /// <summary>
+    /// Calls the API with the signed-in user's token, to set up data or to look at the server's.
+    /// </summary>
+    protected async Task<HttpResponseMessage> Api(HttpMethod method, string uri, object? payload = null)
+    {
+        var request = new HttpRequestMessage(method, uri)
+        {
+            Content = payload == null ? null : System.Net.Http.Json.JsonContent.Create(payload)
+        };
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+            await Page.EvaluateAsync<string>("localStorage.getItem('authToken')"));
+        return await App.Api.SendAsync(request);
+    }
+
+    /// <summary>
+    /// Adds a user to the signed-in Admin's account through the API; returns the e-mail.
+    /// </summary>
+    protected async Task<string> AddAccountUser(string key = "user-key")
+    {
+        var email = $"member{Guid.NewGuid():N}@example.com";
+        (await Api(HttpMethod.Post, "Users/Insert", new
+        {
+            Id = Guid.NewGuid(), Email = email, Password, FirstName = "Ben", LastName = "Ray",
+            EncryptionHash = Shared.Services.HashProvider.ComputeSha256(key)
+        })).EnsureSuccessStatusCode();
+        return email;
     }
 
     protected async Task ExpectClipboard(string text) =>

@@ -42,8 +42,7 @@ public class IdentityTests(AppFixture app) : BrowserTest(app)
         await Page.GotoAsync(link);
         await Expect(Page.GetByText("Thank you for confirming your email.")).ToBeVisibleAsync();
 
-        await LogIn(email);
-        await Expect(Page.GetByText("Logout")).ToBeVisibleAsync();
+        await SignIn(email);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Brivinix.PasswordManager.Shared.Models;
@@ -257,14 +256,6 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Expect(Card("Mail")).ToContainTextAsync("mail-secret");
     }
 
-    /// <summary>
-    /// The signed-in user's items as the server has them, asked with the session's own token.
-    /// </summary>
-    private async Task<List<AppItem>> ServerItems()
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, "Items/Get");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
-            await Page.EvaluateAsync<string>("localStorage.getItem('authToken')"));
-        return (await (await App.Api.SendAsync(request)).Content.ReadFromJsonAsync<List<AppItem>>())!;
-    }
+    private async Task<List<AppItem>> ServerItems() =>
+        (await (await Api(HttpMethod.Get, "Items/Get")).Content.ReadFromJsonAsync<List<AppItem>>())!;
 }

@@ -178,6 +178,6 @@ public class GroupsList : PageBase
     {
         if (LoadingStart()) return;
         await _groupsEndpoint!.SyncData();
-        await LoadData();
+        await LoadData(skipLoadingValidation: true);
     }
 }
