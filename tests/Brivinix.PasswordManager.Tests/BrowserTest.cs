@@ -148,6 +148,20 @@ public abstract class BrowserTest(AppFixture app) : IAsyncLifetime
         return email;
     }
 
+    /// <summary>
+    /// Opens a page and waits until it has loaded its data; until then the page ignores clicks.
+    /// </summary>
+    protected async Task Open(string path)
+    {
+        await Page.GotoAsync(path);
+        await Loaded();
+    }
+
+    /// <summary>
+    /// The connection chip takes the place of the loader once the page's work is done.
+    /// </summary>
+    protected async Task Loaded() => await Expect(Page.GetByText("Online", new() { Exact = true })).ToBeVisibleAsync();
+
     protected async Task ExpectClipboard(string text) =>
         await Page.WaitForFunctionAsync("text => navigator.clipboard.readText().then(value => value === text)", text);
 

@@ -11,9 +11,10 @@ public class GroupsTests(AppFixture app) : BrowserTest(app)
         await SignedInUser();
         await AddGroup("Team", "team-key");
         await AddGroup("Old", "old-key");
+        await Expect(Row("Old")).ToBeVisibleAsync();
 
         await Button("Synchronize").ClickAsync();
-        await Expect(Page.GetByText("Online", new() { Exact = true })).ToBeVisibleAsync();
+        await Loaded();
         await Row("Old").Locator("button").ClickAsync();
         await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Delete" }).ClickAsync();
 
@@ -66,6 +67,7 @@ public class GroupsTests(AppFixture app) : BrowserTest(app)
         await AddItem("Wiki", "wiki-secret", "team-key", "Team");
         await Page.GotoAsync("/groups");
         await Row("Team").Locator("a[href^='/groups/change-key/']").ClickAsync();
+        await Loaded();
         await Field("Current encryption key").FillAsync("wrong");
         await Field("New encryption key").FillAsync("new-team-key");
         await Field("Confirm encryption key").FillAsync("new-team-key");

@@ -14,7 +14,7 @@ public class ImportExportTests(AppFixture app) : BrowserTest(app)
     public async Task SampleCsvHasTheImportColumns()
     {
         await SignedInUser(Key);
-        await Page.GotoAsync("/import");
+        await Open("/import");
 
         var download = await Page.RunAndWaitForDownloadAsync(() => Button("Download CSV Sample").ClickAsync());
 
@@ -28,7 +28,7 @@ public class ImportExportTests(AppFixture app) : BrowserTest(app)
         await SignedInUser(Key);
         await AddGroup("Team", "team-key");
         var id = Guid.NewGuid();
-        await Page.GotoAsync("/import");
+        await Open("/import");
         await Upload("notes.txt", "whatever");
         await Expect(Page.GetByText("File type not allowed.", new() { Exact = false })).ToBeVisibleAsync();
 
@@ -66,7 +66,7 @@ public class ImportExportTests(AppFixture app) : BrowserTest(app)
         await SignedInUser(Key);
         await AddGroup("Empty Team", "team-key");
         await AddItem("Mail", "mail-secret", Key);
-        await Page.GotoAsync("/export");
+        await Open("/export");
         await Field("Encryption key").FillAsync("wrong");
         await Button("Download").ClickAsync();
         await Expect(Page.GetByText("Invalid encryption key!")).ToBeVisibleAsync();

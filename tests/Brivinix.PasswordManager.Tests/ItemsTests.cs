@@ -198,7 +198,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
 
         await Context.SetOfflineAsync(false);
         await Button("Synchronize").ClickAsync();
-        await Expect(Page.GetByText("Online", new() { Exact = true })).ToBeVisibleAsync();
+        await Loaded();
         await Expect(Card("Offline")).Not.ToContainTextAsync("Item out of sync!");
         Assert.Contains(await ServerItems(), i => i.Label == "Offline");
     }
