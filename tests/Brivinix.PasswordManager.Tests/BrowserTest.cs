@@ -103,9 +103,17 @@ public abstract class BrowserTest(AppFixture app) : IAsyncLifetime
         await Card(label).Locator("button").Nth(1).ClickAsync();
         if (key != null)
         {
-            await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(key);
-            await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+            await EnterKey(key);
         }
+    }
+
+    /// <summary>
+    /// Answers the key dialog.
+    /// </summary>
+    protected async Task EnterKey(string key)
+    {
+        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(key);
+        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
     }
 
     /// <summary>

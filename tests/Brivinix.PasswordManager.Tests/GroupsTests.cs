@@ -81,8 +81,7 @@ public class GroupsTests(AppFixture app) : BrowserTest(app)
         await Search();
         await Reveal("Wiki", "team-key");
         await Expect(Page.Locator(".mud-dialog").GetByText("Invalid encryption key!")).ToBeVisibleAsync();
-        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync("new-team-key");
-        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        await EnterKey("new-team-key");
         await Expect(Card("Wiki")).ToContainTextAsync("wiki-secret");
     }
 

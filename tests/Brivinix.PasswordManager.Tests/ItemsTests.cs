@@ -77,8 +77,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
 
         await Reveal("Bank", "not the key");
         await Expect(Page.Locator(".mud-dialog").GetByText("Invalid encryption key!")).ToBeVisibleAsync();
-        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(Key);
-        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        await EnterKey(Key);
         await Expect(Card("Bank")).ToContainTextAsync("bank-secret");
 
         await Reveal("Mail", null);
@@ -107,8 +106,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Field("Label").FillAsync("Team mail");
         await Button("Submit").ClickAsync();
         // Without a typed password the stored one is decrypted with the old key first.
-        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(Key);
-        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        await EnterKey(Key);
         await Expect(Page).ToHaveURLAsync(App.BaseUrl + "/true");
 
         await Expect(Card("Team mail")).ToContainTextAsync("Team");
@@ -136,8 +134,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Expect(Page.GetByRole(AriaRole.Link, new() { Name = "https://mail.example.com" })).ToBeVisibleAsync();
         await Expect(Page.GetByText("Work inbox")).ToBeVisibleAsync();
         await Page.Locator(".mud-field").Filter(new() { HasText = "Password" }).Locator("button").First.ClickAsync();
-        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync(Key);
-        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        await EnterKey(Key);
         await Expect(Page.GetByText("mail-secret")).ToBeVisibleAsync();
         await Page.Locator(".mud-field").Filter(new() { HasText = "UserName" }).Locator("button").ClickAsync();
         await ExpectClipboard("ann");
@@ -251,8 +248,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Search();
         await Reveal("Mail", Key);
         await Expect(Page.Locator(".mud-dialog").GetByText("Invalid encryption key!")).ToBeVisibleAsync();
-        await Page.Locator(".mud-dialog").GetByLabel("Encryption key").FillAsync("new-key");
-        await Page.Locator(".mud-dialog").GetByRole(AriaRole.Button, new() { Name = "Ok" }).ClickAsync();
+        await EnterKey("new-key");
         await Expect(Card("Mail")).ToContainTextAsync("mail-secret");
     }
 

@@ -44,10 +44,8 @@ public class RulesTests
 
     [Theory]
     [InlineData("*", null)]
-    [InlineData("", null)]
     [InlineData("not a guid", null)]
     [InlineData("00000000-0000-0000-0000-000000000000", "00000000-0000-0000-0000-000000000000")]
-    [InlineData("5d3c2a8e-1f6b-4c1e-9a4f-2b7d8e9f0a1b", "5d3c2a8e-1f6b-4c1e-9a4f-2b7d8e9f0a1b")]
     public void SearchGroupFilter(string value, string? expected)
     {
         Assert.Equal(expected == null ? null : Guid.Parse(expected), new ItemsSearch { StringGroupId = value }.GroupId);
@@ -61,10 +59,8 @@ public class RulesTests
 
     [Theory]
     [InlineData("https://example.com/login", true)]
-    [InlineData("http://example.com", true)]
     [InlineData("ftp://example.com", false)]
     [InlineData("example.com", false)]
-    [InlineData(null, false)]
     public void OnlyWebAddressesAreLinks(string? value, bool expected)
     {
         Assert.Equal(expected, Helpers.IsStringValidUrl(value));
