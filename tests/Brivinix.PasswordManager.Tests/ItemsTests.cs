@@ -244,11 +244,17 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Field("Current encryption key").FillAsync(Key);
         await Button("Submit").ClickAsync();
         await Expect(Page.GetByText("Encryption key changed successfully!")).ToBeVisibleAsync();
+        // A second change on the same visit starts from the key just set.
+        await Field("Current encryption key").FillAsync("new-key");
+        await Field("New encryption key").FillAsync("newer-key");
+        await Field("Confirm encryption key").FillAsync("newer-key");
+        await Button("Submit").ClickAsync();
+        await Expect(Page.GetByText("Encryption key changed successfully!")).ToBeVisibleAsync();
 
         await Search();
         await Reveal("Mail", Key);
         await Expect(Page.Locator(".mud-dialog").GetByText("Invalid encryption key!")).ToBeVisibleAsync();
-        await EnterKey("new-key");
+        await EnterKey("newer-key");
         await Expect(Card("Mail")).ToContainTextAsync("mail-secret");
     }
 

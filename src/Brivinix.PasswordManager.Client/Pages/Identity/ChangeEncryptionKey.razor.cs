@@ -90,6 +90,7 @@ public partial class ChangeEncryptionKey : PageBase
             {
                 _model.CurrentEncryptionKey = string.Empty;
                 _model.NewEncryptionKey = string.Empty;
+                _model.CurrentEncryptionHash = _model.NewEncryptionHash;
                 _model.NewEncryptionHash = string.Empty;
                 _model.ConfirmEncryptionKey = string.Empty;
                 _successMessage = "Encryption key changed successfully!";
