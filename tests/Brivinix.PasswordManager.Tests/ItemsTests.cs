@@ -192,12 +192,21 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Page.GetByText("Click Search to load data.").WaitForAsync();
         await Button("Search").ClickAsync();
         await Expect(Card("Offline")).ToContainTextAsync("Item out of sync!");
+        await Card("Mail").Locator("a[href^='/edit/']").ClickAsync();
+        await Field("Encryption key").FillAsync(Key);
+        await Field("Label").FillAsync("Mail edited");
+        await Button("Submit").ClickAsync();
+        await Expect(Card("Mail edited")).ToContainTextAsync("Item out of sync!");
 
         await Context.SetOfflineAsync(false);
         await Button("Synchronize").ClickAsync();
         await Loaded();
-        await Expect(Card("Offline")).Not.ToContainTextAsync("Item out of sync!");
-        Assert.Contains(await ServerItems(), i => i.Label == "Offline");
+        await Button("Search").ClickAsync();
+        await Expect(Card("Mail edited")).ToBeVisibleAsync();
+        await Expect(Page.GetByText("Item out of sync!")).ToHaveCountAsync(0);
+        var labels = (await ServerItems()).Select(i => i.Label).ToList();
+        Assert.Contains("Offline", labels);
+        Assert.Contains("Mail edited", labels);
     }
 
     [Fact]
