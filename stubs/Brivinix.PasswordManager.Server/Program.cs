@@ -20,13 +20,9 @@ var admin = signedIn.MapGroup("").AddEndpointFilter(store.RequireAdmin);
 // confirmed e-mail.
 api.MapPost("/Account/Register", (RegisterRequest request) =>
 {
-    if (string.IsNullOrWhiteSpace(request.Email) || string.IsNullOrEmpty(request.Password))
+    if (NewUserError(request.Email, request.Password) is { } error)
     {
-        return UserError("Email and password are required!");
-    }
-    if (store.FindByEmail(request.Email) != null)
-    {
-        return UserError("Email already registered!");
+        return error;
     }
     var entry = store.AddUser(new AppUser
     {
@@ -94,13 +90,9 @@ admin.MapGet("/Users/GetById", (HttpContext context, Guid id) =>
     store.AccountUser(context, id) is { } entry ? Results.Ok(entry.User) : Results.NotFound());
 admin.MapPost("/Users/Insert", (HttpContext context, UserRequest request) =>
 {
-    if (string.IsNullOrWhiteSpace(request.Email) || string.IsNullOrEmpty(request.Password))
+    if (NewUserError(request.Email, request.Password) is { } error)
     {
-        return UserError("Email and password are required!");
-    }
-    if (store.FindByEmail(request.Email) != null)
-    {
-        return UserError("Email already registered!");
+        return error;
     }
     store.AddUser(new AppUser
     {
@@ -328,6 +320,12 @@ app.Run();
 static IResult UserError(string message) => Results.Text(message, statusCode: StatusCodes.Status400BadRequest);
 
 static IResult Ignored(string message) => Results.Text(message, statusCode: StatusCodes.Status409Conflict);
+
+// A new user needs an e-mail and a password, and the e-mail must be free.
+IResult? NewUserError(string email, string password) =>
+    string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password) ? UserError("Email and password are required!")
+    : store.FindByEmail(email) != null ? UserError("Email already registered!")
+    : null;
 
 IResult ChangeRole(HttpContext context, AppUserRole request, Action<List<string>, string> change)
 {
