@@ -267,6 +267,24 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         await Expect(Card("Mail")).ToContainTextAsync("mail-secret");
     }
 
+    [Fact]
+    public async Task SignInAgainWithoutReloadLoadsItemsFromServer()
+    {
+        var email = await SignedInUser(Key);
+        await AddItem("Mail", "a", Key);
+        await Search();
+        await Expect(Card("Mail")).ToBeVisibleAsync();
+
+        // Logout empties the local stores; the next sign-in in the same page syncs them again.
+        await LogOut();
+        await Page.GetByLabel("Email").FillAsync(email);
+        await Page.GetByLabel("Password").FillAsync(Password);
+        await Button("Log in").ClickAsync();
+        await Page.GetByText("Click Search to load data.").WaitForAsync();
+        await Button("Search").ClickAsync();
+        await Expect(Card("Mail")).ToBeVisibleAsync();
+    }
+
     private async Task<List<AppItem>> ServerItems() =>
         (await (await Api(HttpMethod.Get, "Items/Get")).Content.ReadFromJsonAsync<List<AppItem>>())!;
 }

@@ -39,7 +39,7 @@ public class AuthStateProvider : AuthenticationStateProvider
 
     /// <summary>
     /// Drops the session. clearLocalData also empties the local stores, so the next user of this
-    /// browser starts without the cached groups and items.
+    /// browser starts without the cached groups and items, and the next sign-in syncs them again.
     /// </summary>
     public async Task NotifyUserLogout(bool clearLocalData)
     {
@@ -50,6 +50,7 @@ public class AuthStateProvider : AuthenticationStateProvider
         {
             await _indexedDbManager.ClearStore("Groups");
             await _indexedDbManager.ClearStore("Items");
+            _appSession.LastAutoSync = null;
         }
         NotifyAuthenticationStateChanged(Task.FromResult(Anonymous));
     }
