@@ -31,6 +31,8 @@ public class ImportExportTests(AppFixture app) : BrowserTest(app)
         await Open("/import");
         await Upload("notes.txt", "whatever");
         await Expect(Page.GetByText("File type not allowed.", new() { Exact = false })).ToBeVisibleAsync();
+        await Upload("lines.csv", ",,eve,eve-secret,Line row,,,\n", "\n");
+        await Expect(Page.GetByText("1 valid records found in file lines.csv (from 1 total records)")).ToBeVisibleAsync();
 
         await Upload("import.csv", $",https://a.example.com,ann,,No password,,,\r\n{id},https://b.example.com,bob,bob-secret,Guid row,First,,\r\nlegacy-7,,carl,carl-secret,Legacy row,,,\r\n");
         await Expect(Page.GetByText("2 valid records found in file import.csv (from 3 total records)")).ToBeVisibleAsync();
@@ -84,9 +86,9 @@ public class ImportExportTests(AppFixture app) : BrowserTest(app)
         await Expect(Page.GetByText("No items found!")).ToBeVisibleAsync();
     }
 
-    private async Task Upload(string name, string rows) =>
+    private async Task Upload(string name, string rows, string newLine = "\r\n") =>
         await Page.Locator("input[type=file]").SetInputFilesAsync(new FilePayload
         {
-            Name = name, MimeType = "text/csv", Buffer = Encoding.UTF8.GetBytes(Header + "\r\n" + rows)
+            Name = name, MimeType = "text/csv", Buffer = Encoding.UTF8.GetBytes(Header + newLine + rows)
         });
 }

@@ -108,6 +108,7 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         // Without a typed password the stored one is decrypted with the old key first.
         await EnterKey(Key);
         await Expect(Page).ToHaveURLAsync(App.BaseUrl + "/true");
+        await Expect(Page.GetByText("1 \u00a0Item", new() { Exact = true })).ToBeVisibleAsync();
 
         await Expect(Card("Team mail")).ToContainTextAsync("Team");
         await Reveal("Team mail", "team-key");
@@ -215,8 +216,13 @@ public class ItemsTests(AppFixture app) : BrowserTest(app)
         // One second between automatic syncs instead of the shipped five minutes.
         await Context.RouteAsync("**/appsettings.json", route => route.FulfillAsync(new() { Body = "{\"AutoSyncInterval\": 1}" }));
         var email = await SignedInUser(Key);
+        await AddItem("Mail", "a", Key);
         await Search();
-        await Expect(Page.GetByText("0 \u00a0Items")).ToBeVisibleAsync();
+        await Expect(Card("Mail")).ToBeVisibleAsync();
+        // The server's copy of Mail loses its hash; the sync still takes the item added after it.
+        var mail = (await ServerItems()).Single();
+        mail.Hash = null!;
+        await Api(HttpMethod.Post, "Items/Update", mail);
 
         var other = await App.Browser.NewContextAsync(new() { BaseURL = App.BaseUrl });
         var page = await other.NewPageAsync();

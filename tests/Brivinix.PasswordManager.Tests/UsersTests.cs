@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using Brivinix.PasswordManager.Shared.Models;
 using Microsoft.Playwright;
 using Xunit;
 
@@ -120,11 +122,26 @@ public class UsersTests(AppFixture app) : BrowserTest(app)
     {
         var admin = await SignedInUser();
         var member = await AddAccountUser();
-        await AddGroup("Team", "team-key");
-        await AddItem("Wiki", "wiki-secret", "team-key", "Team");
+        // A group of the account that the Admin is not a member of.
+        var me = await (await Api(HttpMethod.Get, "Account/GetCurrentUser")).Content.ReadFromJsonAsync<AppUser>();
+        var ops = Guid.NewGuid();
+        await Api(HttpMethod.Post, "Groups/Insert", new { Id = ops, Name = "Ops", IsActive = true });
+        await Api(HttpMethod.Post, "Groups/RemoveUser", new { UserId = me!.Id, GroupId = ops });
         await Page.GotoAsync("/users");
         await Row(member).Locator("a[href^='/users/groups/']").ClickAsync();
         var groupsPage = Page.Url;
+        await Expect(GroupRow("Ops")).ToBeVisibleAsync();
+        // The Admin's own group list leaves it out.
+        await Page.Locator(".mud-drawer").GetByRole(AriaRole.Link, new() { Name = "Passwords", Exact = true }).ClickAsync();
+        await Page.GetByText("Click Search to load data.").WaitForAsync();
+        await Loaded();
+        await Page.Locator("div.mud-select").First.ClickAsync();
+        await Expect(Page.Locator(".mud-popover-open .mud-list-item").Last).ToHaveTextAsync("[Without Group]");
+
+        await AddGroup("Team", "team-key");
+        await AddItem("Wiki", "wiki-secret", "team-key", "Team");
+        await Page.GotoAsync(groupsPage);
+        await Expect(GroupRow("Ops")).ToBeVisibleAsync();
         await GroupRow("Team").GetByRole(AriaRole.Button).ClickAsync();
         await Expect(GroupRow("Team").GetByRole(AriaRole.Button)).ToContainTextAsync("Remove");
 

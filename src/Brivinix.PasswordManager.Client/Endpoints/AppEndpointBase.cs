@@ -126,10 +126,10 @@ public class AppEndpointBase : EndpointBase
         try
         {
             // The store is cleared before the server list is written, so any local group the
-            // server did not accept is lost. AddGroupToLocalDb is async void, so its writes are
-            // not awaited and their exceptions do not reach this catch.
+            // server did not accept is lost. The writes are awaited, so the store is filled when
+            // the sync returns and their exceptions reach this catch.
             await _indexedDbManager.ClearStore(GroupsStoreName);
-            serverRecords.ForEach(AddGroupToLocalDb);
+            await Task.WhenAll(serverRecords.Select(AddGroupToLocalDb));
         }
         catch (Exception e)
         {
@@ -155,10 +155,10 @@ public class AppEndpointBase : EndpointBase
             localRecords = new List<AppItem>();
         }
 
-        // Local items with no server record by Id are uploaded first. They are then marked
-        // synchronized locally, but serverRecords is not fetched again, so the second pass still
-        // sees them as missing and adds them to local storage from the server list only if the
-        // server already had them.
+        // Local items with no server record by Id are uploaded first. Those the server accepted
+        // are then marked synchronized locally, but serverRecords is not fetched again, so the
+        // second pass still sees them as missing and adds them to local storage from the server
+        // list only if the server already had them.
         foreach (var record in localRecords.GroupJoin(serverRecords, 
                      localRecord => localRecord.Id,
                      serverRecord => serverRecord.Id, 
@@ -176,8 +176,7 @@ public class AppEndpointBase : EndpointBase
             try
             {
                 var itemForUpload = await RefreshItemHash(record);
-                await ApiPost<AppItem>("Items/Insert", itemForUpload);
-                itemForUpload.IsSynchronized = true;
+                itemForUpload.IsSynchronized = await ApiPost<AppItem>("Items/Insert", itemForUpload);
                 await _indexedDbManager.UpdateRecord(new StoreRecord<AppItem>
                 {
                     Storename = ItemsStoreName, Data = itemForUpload
@@ -189,8 +188,9 @@ public class AppEndpointBase : EndpointBase
             }
         }
         // Items pulled or pushed here have the server record on the left, so a server row with no
-        // local match has a null localRecord and is added locally. A hash mismatch or two empty
-        // hashes also selects the pair, even when LastModified is equal.
+        // local match has a null localRecord and is added locally. A hash mismatch (a missing
+        // hash included) or two empty hashes also selects the pair, even when LastModified is
+        // equal.
         foreach (var (serverRecord, localRecord) in serverRecords.GroupJoin(localRecords, 
                      serverRecord => serverRecord.Id,
                      localRecord => localRecord.Id, 
@@ -204,7 +204,7 @@ public class AppEndpointBase : EndpointBase
                      })
                      .Where(e => e.joinedRecord == null 
                                  || e.e.serverRecord.LastModified != e.joinedRecord.LastModified 
-                                 || !e.e.serverRecord.Hash.Equals(e.joinedRecord.Hash, StringComparison.InvariantCultureIgnoreCase)
+                                 || !string.Equals(e.e.serverRecord.Hash, e.joinedRecord.Hash, StringComparison.InvariantCultureIgnoreCase)
                                  || (string.IsNullOrEmpty(e.e.serverRecord.Hash) 
                                      && string.IsNullOrEmpty(e.joinedRecord.Hash)))
                      .Select(e => (e.e.serverRecord, e.joinedRecord)))
@@ -234,9 +234,8 @@ public class AppEndpointBase : EndpointBase
                     continue;
                 }
                 var itemForUpload = await RefreshItemHash(localRecord);
-                // Upload local changes
-                await ApiPost<AppItem>("Items/Update", itemForUpload);
-                itemForUpload.IsSynchronized = true;
+                // Upload local changes; the record stays out of sync if the server refuses them
+                itemForUpload.IsSynchronized = await ApiPost<AppItem>("Items/Update", itemForUpload);
                 // Update local db record
                 await _indexedDbManager.UpdateRecord(new StoreRecord<AppItem>
                 {
@@ -265,9 +264,9 @@ public class AppEndpointBase : EndpointBase
     }
 
     /// <summary>
-    /// This is async void, so callers cannot await completion or observe failures.
+    /// Callers await the returned task, so they see when the write ends and whether it failed.
     /// </summary>
-    protected async void AddGroupToLocalDb(AppGroup record)
+    protected async Task AddGroupToLocalDb(AppGroup record)
     {
         await _indexedDbManager.AddRecord(new StoreRecord<AppGroup>
         {

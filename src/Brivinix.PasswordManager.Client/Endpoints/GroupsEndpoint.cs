@@ -33,18 +33,21 @@ public class GroupsEndpoint : AppEndpointBase
             res = null;
         }
         // An empty local store counts as a miss, so a server fetch follows rather than returning
-        // an empty list.
-        if (res is { Count: > 0 })
+        // an empty list. The local store holds only the user's own groups, so the admin list
+        // always comes from the server.
+        if (res is { Count: > 0 } && !forAdmin)
         {
             return res;
         }
+        var localRes = res;
         res = await ApiGet<List<AppGroup>>(forAdmin ? "Groups/Get?a=true" : "Groups/Get");
-        // A null server result becomes an empty list so callers never have to handle null.
-        if (res == null) return res ?? new List<AppGroup>();
+        // A null server result becomes the local list, or an empty one, so callers never have to
+        // handle null. The admin list is not cached, so it never reaches the user's own list.
+        if (res == null || forAdmin) return res ?? localRes ?? new List<AppGroup>();
         try
         {
             // Fills the local store with the fetched groups so later calls are served locally.
-            res.ForEach(AddGroupToLocalDb);
+            await Task.WhenAll(res.Select(AddGroupToLocalDb));
         }
         catch (Exception ex)
         {

@@ -102,9 +102,10 @@ public class ItemsEndpoint : AppEndpointBase
             _appSession.ConsoleLog(ex, true);
             item = null;
         }
+        // A deletion kept locally as a flagged record reads as missing, as in every list read.
         if (item != null)
         {
-            return item;
+            return item.Deleted ? null : item;
         }
         item = await ApiGet<AppItem>($"Items/GetById?id={recordId}");
         // Returns null when the entry is neither stored locally nor on the server.

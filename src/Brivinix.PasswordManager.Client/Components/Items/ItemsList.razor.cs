@@ -76,7 +76,7 @@ namespace Brivinix.PasswordManager.Client.Components.Items
             }
 
             // The header with the out-of-sync switch and the counter appears only after a search
-            // has run. Changing the group resets this state.
+            // has run, or AutoLoad has loaded the list. Changing the group resets this state.
             if (!_notInitialized)
             {
                 builder.OpenComponent<MudGrid>(15);
@@ -329,7 +329,7 @@ namespace Brivinix.PasswordManager.Client.Components.Items
             {
                 builder.OpenComponent<MudLink>(0);
                 builder.AddAttribute(1, "Href", item.Item.Address);
-                builder.AddAttribute(2, "Target", "blank");
+                builder.AddAttribute(2, "Target", "_blank");
                 builder.AddAttribute(3, "Style", ItemTextStyle);
                 builder.AddAttribute(4, "ChildContent", (RenderFragment)(link => link.AddContent(0, item.Item.Address)));
                 builder.CloseComponent();
@@ -535,6 +535,7 @@ namespace Brivinix.PasswordManager.Client.Components.Items
             _searchModel.StringGroupId = _appSession.GetValue("ItemsGroupFilter", AllGroupsKey);
             if (AutoLoad)
             {
+                _notInitialized = false;
                 await LoadData(true);
             }
             else

@@ -115,10 +115,10 @@ public class GroupUsers : PageBase
         }
 
         // Used to put a divider between rows but not before the first one.
-        bool firstItem = true;
         content.OpenComponent<MudList<string>>(23);
         content.AddAttribute(24, "ChildContent", (RenderFragment)(list =>
         {
+            bool firstItem = true;
             foreach (var item in _items)
             {
                 if (firstItem)

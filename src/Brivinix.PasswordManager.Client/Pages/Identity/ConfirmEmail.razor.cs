@@ -99,6 +99,7 @@ public class ConfirmEmail : ComponentBase
                 throw new Exception("Invalid API response");
             }
             _message = SuccessMessage;
+            _hasError = false;
         }
         catch (IgnoredException e)
         {

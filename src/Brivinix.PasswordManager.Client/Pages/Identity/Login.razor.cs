@@ -198,11 +198,11 @@ namespace Brivinix.PasswordManager.Client.Pages.Identity
             }
 
             var baseUri = new Uri(_navigationManager.BaseUri);
-            // ReturnUrl arrives percent-encoded from the query, so it is unescaped and resolved
+            // ReturnUrl arrives already unescaped from the query, so it is resolved as it is
             // against the app base. A relative path like "vault/items" becomes base +
             // "vault/items", while an absolute URL to another host resolves to itself and fails
             // the prefix check below.
-            if (Uri.TryCreate(baseUri, Uri.UnescapeDataString(ReturnUrl), out var target)
+            if (Uri.TryCreate(baseUri, ReturnUrl, out var target)
                 && target.AbsoluteUri.StartsWith(baseUri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
             {
                 return target.AbsoluteUri;

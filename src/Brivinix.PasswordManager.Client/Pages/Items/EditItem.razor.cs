@@ -155,9 +155,9 @@ public class EditItem
         
         try
         {
-            // The stored hash is captured before it is recomputed, so a change of key or group can
-            // be detected below.
-            var initialEncryptionHash = _item.EncryptionHash;
+            // The stored item's hash is taken, not the form's, which an earlier failed submit may
+            // have recomputed already, so a change of key or group is detected below.
+            var initialEncryptionHash = _currentItem.EncryptionHash;
             _item.EncryptionHash = await _encryptionService.CheckEncryptionKey(_item.EncryptionKey, _item.NullableGroupId);
             if (string.IsNullOrEmpty(_item.EncryptionHash))
             {

@@ -356,6 +356,7 @@ public class ImportItems : PageBase
 
         _errorMessage = string.Empty;
         _importDataMessage = string.Empty;
+        _importItems = new List<ImportItem>();
         try
         {
             var totalRecords = await ProcessUploadedFileAsync(e.File);
@@ -404,11 +405,10 @@ public class ImportItems : PageBase
         using var reader = new StreamReader(file.OpenReadStream(maxAllowedSize: MaxFileSize));
         // MissingFieldFound and BadDataFound are set to null so short rows or stray quotes do not
         // throw, and absent columns map as empty or default values. The password check below is
-        // what rejects unusable rows.
+        // what rejects unusable rows. NewLine is left unset, so rows may end in CRLF, CR or LF.
         var config = new CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture)
         {
             HasHeaderRecord = true,
-            NewLine = "\r\n",
             MissingFieldFound = null,
             BadDataFound = null
         };
@@ -435,9 +435,8 @@ public class ImportItems : PageBase
                     throw new Exception($"Invalid password for record {totalRecords}");
                 }
 
-                // Rows are appended to the existing list, which is only replaced after a
-                // successful import. A second upload before importing therefore adds to the rows
-                // already held rather than replacing them.
+                // Rows are appended to the list that each upload starts empty, so a second upload
+                // before importing replaces the rows of the first.
                 _importItems.Add(record);
             }
             catch (Exception e)
@@ -559,8 +558,8 @@ public class ImportItems : PageBase
         _errorMessage = string.Empty;
         try
         {
-            // The sample is built in memory and written with the same culture and CRLF line ending
-            // that the reader expects. The header comes from ImportItem, so its column names match
+            // The sample is built in memory and written with the culture the reader uses and CRLF
+            // line endings. The header comes from ImportItem, so its column names match
             // what GetRecord maps on upload.
             await using var writer = new StringWriter();
             var config = new CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture)

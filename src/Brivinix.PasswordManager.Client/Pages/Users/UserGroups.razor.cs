@@ -123,10 +123,10 @@ public class UserGroups : Components.Abstract.PageBase
 
         // The divider goes before every item except the first, so n groups give n - 1 dividers,
         // for example three groups and two dividers.
-        var firstItem = true;
         builder.OpenComponent<MudList<string>>(28);
         builder.AddAttribute(29, "ChildContent", (RenderFragment)(listBuilder =>
         {
+            var firstItem = true;
             foreach (var item in _items)
             {
                 if (firstItem)
