@@ -17,7 +17,7 @@ public class PageBase : LoaderBase
     /// <summary>
     /// Empty render tree, so a derived component's markup supplies all output.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
     }
 

@@ -57,12 +57,12 @@ namespace Brivinix.PasswordManager.Client.Components.Items
             builder.OpenComponent<TopActions>(4);
             builder.AddAttribute(5, "Label", "Password");
             builder.AddAttribute(6, "Uri", "/add");
-            builder.AddAttribute(7, "SyncDataEventCallback", EventCallback.Factory.Create(this, new Func<Task>(SyncData)));
+            builder.AddAttribute(7, "SyncDataEventCallback", EventCallback.Factory.Create(this, SyncData));
             builder.CloseComponent();
 
             builder.OpenComponent<EditForm>(8);
             builder.AddAttribute(9, "Model", _searchModel);
-            builder.AddAttribute(10, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<Task>(SearchData)));
+            builder.AddAttribute(10, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SearchData));
             builder.AddAttribute(11, "autocomplete", "off");
             // The EditContext argument is not used. The form fields bind directly to _searchModel.
             builder.AddAttribute(12, "ChildContent", (RenderFragment<EditContext>)(context => RenderSearchForm));

@@ -44,7 +44,7 @@ public class GroupsList : PageBase
         builder.OpenComponent<TopActions>(5);
         builder.AddAttribute(6, "Label", "Group");
         builder.AddAttribute(7, "Uri", "/groups/add");
-        builder.AddAttribute(8, "SyncDataEventCallback", EventCallback.Factory.Create(this, new Func<Task>(SyncData)));
+        builder.AddAttribute(8, "SyncDataEventCallback", EventCallback.Factory.Create(this, SyncData));
         builder.CloseComponent();
 
         builder.OpenComponent<MudTable<AppGroup>>(9);
@@ -108,8 +108,7 @@ public class GroupsList : PageBase
                 cell.AddAttribute(51, "Color", Color.Error);
                 cell.AddAttribute(52, "Variant", Variant.Filled);
                 cell.AddAttribute(53, "Size", Size.Medium);
-                cell.AddAttribute(54, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this,
-                    new Func<MouseEventArgs, Task>(_ => DeleteRecord(group.Id))));
+                cell.AddAttribute(54, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => DeleteRecord(group.Id)));
                 cell.CloseComponent();
             }));
             row.CloseComponent();

@@ -41,31 +41,31 @@ public class ConfirmEmail : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<SectionTitle>(0);
-        __builder.AddAttribute(1, "TitleAlign", (object) Align.Center);
+        __builder.AddAttribute(1, "TitleAlign", Align.Center);
         __builder.AddAttribute(2, "ChildContent", (RenderFragment) (__builder2 => __builder2.AddContent(3, "Confirm email")));
         __builder.CloseComponent();
         // The alert is hidden until a message exists, so the first render shows only the title and
         // the login link.
-        if (!string.IsNullOrEmpty(this._message))
+        if (!string.IsNullOrEmpty(_message))
         {
             __builder.OpenComponent<AlertMessage>(4);
-            __builder.AddAttribute(5, "IsSuccess", (object) !_hasError);
-            __builder.AddAttribute(6, "ChildContent", (RenderFragment) (__builder2 => __builder2.AddContent(7, (object) _message)));
+            __builder.AddAttribute(5, "IsSuccess", !_hasError);
+            __builder.AddAttribute(6, "ChildContent", (RenderFragment) (__builder2 => __builder2.AddContent(7, _message)));
             __builder.CloseComponent();
         }
 
         __builder.OpenComponent<MudGrid>(8);
-        __builder.AddAttribute(9, "Class", (object) "mt-4");
+        __builder.AddAttribute(9, "Class", "mt-4");
         __builder.AddAttribute(10, "ChildContent", (RenderFragment) (__builder2 =>
         {
             __builder2.OpenComponent<MudItem>(11);
-            __builder2.AddAttribute(12, "xs", (object) 12);
-            __builder2.AddAttribute(13, "Class", (object) "text-center");
+            __builder2.AddAttribute(12, "xs", 12);
+            __builder2.AddAttribute(13, "Class", "text-center");
             __builder2.AddAttribute(14, "ChildContent",
                 (RenderFragment) (__builder3 =>
                 {
                     __builder3.OpenComponent<MudLink>(15);
-                    __builder3.AddAttribute(16, "href", (object) "/login");
+                    __builder3.AddAttribute(16, "href", "/login");
                     __builder3.AddAttribute(17, "ChildContent",
                         (RenderFragment) (__builder4 => __builder4.AddContent(18, "Go to Login")));
                     __builder3.CloseComponent();

@@ -65,7 +65,7 @@ namespace Brivinix.PasswordManager.Client.Pages.Identity
                 grid.AddAttribute(17, "ChildContent", (RenderFragment)(item =>
                 {
                     item.OpenComponent<EditForm>(18);
-                    item.AddAttribute(19, "Model", (object)_model);
+                    item.AddAttribute(19, "Model", _model);
                     // OnValidSubmit fires only after the DataAnnotations rules on LoginInput pass,
                     // so ExecuteLogin never runs with a form that fails validation.
                     item.AddAttribute(20, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, ExecuteLogin));

@@ -56,26 +56,26 @@ public class ImportItems : PageBase
         builder.AddAttribute(1, "ShowConnectionStatus", true);
         builder.AddAttribute(2, "Loader", _loading);
         builder.AddAttribute(3, "BackActionUrl", ParentRoute);
-        builder.AddAttribute(4, "ChildContent", (RenderFragment)(builder2 => builder2.AddContent(5, "Import Passwords")));
+        builder.AddAttribute(4, "ChildContent", (RenderFragment)(title => title.AddContent(5, "Import Passwords")));
         builder.CloseComponent();
 
         builder.OpenComponent<MudGrid>(7);
         builder.AddAttribute(8, "Class", "mb-3");
-        builder.AddAttribute(9, "ChildContent", (RenderFragment)(builder2 =>
+        builder.AddAttribute(9, "ChildContent", (RenderFragment)(grid =>
         {
-            builder2.OpenComponent<MudItem>(10);
-            builder2.AddAttribute(11, "xs", 12);
-            builder2.AddAttribute(12, "ChildContent", (RenderFragment)(builder3 =>
+            grid.OpenComponent<MudItem>(10);
+            grid.AddAttribute(11, "xs", 12);
+            grid.AddAttribute(12, "ChildContent", (RenderFragment)(item =>
             {
-                builder3.OpenComponent<MudButton>(13);
-                builder3.AddAttribute(14, "Variant", Variant.Outlined);
-                builder3.AddAttribute(15, "Color", Color.Tertiary);
-                builder3.AddAttribute(16, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M5,20h14v-2H5V20z M19,9h-4V3H9v6H5l7,7L19,9z\"/></g>");
-                builder3.AddAttribute(17, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadSampleCsv));
-                builder3.AddAttribute(18, "ChildContent", (RenderFragment)(builder4 => builder4.AddContent(19, "Download CSV Sample")));
-                builder3.CloseComponent();
+                item.OpenComponent<MudButton>(13);
+                item.AddAttribute(14, "Variant", Variant.Outlined);
+                item.AddAttribute(15, "Color", Color.Tertiary);
+                item.AddAttribute(16, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M5,20h14v-2H5V20z M19,9h-4V3H9v6H5l7,7L19,9z\"/></g>");
+                item.AddAttribute(17, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadSampleCsv));
+                item.AddAttribute(18, "ChildContent", (RenderFragment)(button => button.AddContent(19, "Download CSV Sample")));
+                item.CloseComponent();
             }));
-            builder2.CloseComponent();
+            grid.CloseComponent();
         }));
         builder.CloseComponent();
 
@@ -87,24 +87,24 @@ public class ImportItems : PageBase
         // _dragEnterStyle is null when no drag is active, and string concatenation treats null as
         // empty, so only the base classes remain.
         builder.AddAttribute(26, "Class", "mb-4 mud-button-outlined mud-button-outlined-info drag-drop-zone " + _dragEnterStyle);
-        builder.AddAttribute(27, "ChildContent", (RenderFragment)(builder2 =>
+        builder.AddAttribute(27, "ChildContent", (RenderFragment)(dropZone =>
         {
-            builder2.OpenComponent<InputFile>(28);
-            builder2.AddAttribute(29, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFilesUploadedHandleAsync));
-            builder2.AddAttribute(30, "class", "drag-drop-input");
-            builder2.CloseComponent();
-            builder2.OpenComponent<MudText>(32);
-            builder2.AddAttribute(33, "Typo", Typo.h5);
-            builder2.AddAttribute(34, "Class", "drag-drop-text");
-            builder2.AddAttribute(35, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(36, "Drag and drop files here or click to browse file")));
-            builder2.CloseComponent();
+            dropZone.OpenComponent<InputFile>(28);
+            dropZone.AddAttribute(29, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFilesUploadedHandleAsync));
+            dropZone.AddAttribute(30, "class", "drag-drop-input");
+            dropZone.CloseComponent();
+            dropZone.OpenComponent<MudText>(32);
+            dropZone.AddAttribute(33, "Typo", Typo.h5);
+            dropZone.AddAttribute(34, "Class", "drag-drop-text");
+            dropZone.AddAttribute(35, "ChildContent", (RenderFragment)(text => text.AddContent(36, "Drag and drop files here or click to browse file")));
+            dropZone.CloseComponent();
         }));
         builder.CloseComponent();
 
         if (!string.IsNullOrEmpty(_errorMessage))
         {
             builder.OpenComponent<AlertMessage>(37);
-            builder.AddAttribute(38, "ChildContent", (RenderFragment)(builder2 => builder2.AddContent(39, _errorMessage)));
+            builder.AddAttribute(38, "ChildContent", (RenderFragment)(alert => alert.AddContent(39, _errorMessage)));
             builder.CloseComponent();
         }
 
@@ -117,55 +117,55 @@ public class ImportItems : PageBase
 
         builder.OpenComponent<MudGrid>(40);
         builder.AddAttribute(41, "Class", "mt-3");
-        builder.AddAttribute(42, "ChildContent", (RenderFragment)(builder2 =>
+        builder.AddAttribute(42, "ChildContent", (RenderFragment)(grid =>
         {
             // With valid rows, the count and the preview toggle are shown in the primary color.
             // With none, the same message is shown as a warning and the import form is hidden.
             if (_importItems.Any())
             {
-                builder2.OpenComponent<MudItem>(43);
-                builder2.AddAttribute(44, "xs", 12);
-                builder2.AddAttribute(45, "md", 9);
-                builder2.AddAttribute(46, "ChildContent", (RenderFragment)(builder3 =>
+                grid.OpenComponent<MudItem>(43);
+                grid.AddAttribute(44, "xs", 12);
+                grid.AddAttribute(45, "md", 9);
+                grid.AddAttribute(46, "ChildContent", (RenderFragment)(item =>
                 {
-                    builder3.OpenComponent<MudText>(47);
-                    builder3.AddAttribute(48, "Typo", Typo.body1);
-                    builder3.AddAttribute(49, "Color", Color.Primary);
-                    builder3.AddAttribute(50, "Class", "py-2");
-                    builder3.AddAttribute(51, "ChildContent", (RenderFragment)(builder4 => builder4.AddContent(52, _importDataMessage)));
-                    builder3.CloseComponent();
+                    item.OpenComponent<MudText>(47);
+                    item.AddAttribute(48, "Typo", Typo.body1);
+                    item.AddAttribute(49, "Color", Color.Primary);
+                    item.AddAttribute(50, "Class", "py-2");
+                    item.AddAttribute(51, "ChildContent", (RenderFragment)(text => text.AddContent(52, _importDataMessage)));
+                    item.CloseComponent();
                 }));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudItem>(54);
-                builder2.AddAttribute(55, "xs", 12);
-                builder2.AddAttribute(56, "md", 3);
-                builder2.AddAttribute(57, "Class", "text-end");
-                builder2.AddAttribute(58, "ChildContent", (RenderFragment)(builder3 =>
+                grid.CloseComponent();
+                grid.OpenComponent<MudItem>(54);
+                grid.AddAttribute(55, "xs", 12);
+                grid.AddAttribute(56, "md", 3);
+                grid.AddAttribute(57, "Class", "text-end");
+                grid.AddAttribute(58, "ChildContent", (RenderFragment)(item =>
                 {
-                    builder3.OpenComponent<MudButton>(59);
-                    builder3.AddAttribute(60, "Variant", Variant.Outlined);
-                    builder3.AddAttribute(61, "Color", Color.Secondary);
-                    builder3.AddAttribute(62, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><path d=\"M19,3H5C3.89,3,3,3.9,3,5v14c0,1.1,0.89,2,2,2h14c1.1,0,2-0.9,2-2V5C21,3.9,20.11,3,19,3z M19,19H5V7h14V19z M13.5,13 c0,0.83-0.67,1.5-1.5,1.5s-1.5-0.67-1.5-1.5c0-0.83,0.67-1.5,1.5-1.5S13.5,12.17,13.5,13z M12,9c-2.73,0-5.06,1.66-6,4 c0.94,2.34,3.27,4,6,4s5.06-1.66,6-4C17.06,10.66,14.73,9,12,9z M12,15.5c-1.38,0-2.5-1.12-2.5-2.5c0-1.38,1.12-2.5,2.5-2.5 c1.38,0,2.5,1.12,2.5,2.5C14.5,14.38,13.38,15.5,12,15.5z\"/></g>");
-                    builder3.AddAttribute(63, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _showImportedData = !_showImportedData; }));
-                    builder3.AddAttribute(64, "ChildContent", (RenderFragment)(builder4 => builder4.AddContent(65, _showImportedData ? "Hide data preview" : "Show data preview")));
-                    builder3.CloseComponent();
+                    item.OpenComponent<MudButton>(59);
+                    item.AddAttribute(60, "Variant", Variant.Outlined);
+                    item.AddAttribute(61, "Color", Color.Secondary);
+                    item.AddAttribute(62, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><path d=\"M19,3H5C3.89,3,3,3.9,3,5v14c0,1.1,0.89,2,2,2h14c1.1,0,2-0.9,2-2V5C21,3.9,20.11,3,19,3z M19,19H5V7h14V19z M13.5,13 c0,0.83-0.67,1.5-1.5,1.5s-1.5-0.67-1.5-1.5c0-0.83,0.67-1.5,1.5-1.5S13.5,12.17,13.5,13z M12,9c-2.73,0-5.06,1.66-6,4 c0.94,2.34,3.27,4,6,4s5.06-1.66,6-4C17.06,10.66,14.73,9,12,9z M12,15.5c-1.38,0-2.5-1.12-2.5-2.5c0-1.38,1.12-2.5,2.5-2.5 c1.38,0,2.5,1.12,2.5,2.5C14.5,14.38,13.38,15.5,12,15.5z\"/></g>");
+                    item.AddAttribute(63, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _showImportedData = !_showImportedData; }));
+                    item.AddAttribute(64, "ChildContent", (RenderFragment)(button => button.AddContent(65, _showImportedData ? "Hide data preview" : "Show data preview")));
+                    item.CloseComponent();
                 }));
-                builder2.CloseComponent();
+                grid.CloseComponent();
                 return;
             }
 
-            builder2.OpenComponent<MudItem>(66);
-            builder2.AddAttribute(67, "xs", 12);
-            builder2.AddAttribute(68, "ChildContent", (RenderFragment)(builder3 =>
+            grid.OpenComponent<MudItem>(66);
+            grid.AddAttribute(67, "xs", 12);
+            grid.AddAttribute(68, "ChildContent", (RenderFragment)(item =>
             {
-                builder3.OpenComponent<MudText>(69);
-                builder3.AddAttribute(70, "Typo", Typo.body1);
-                builder3.AddAttribute(71, "Color", Color.Warning);
-                builder3.AddAttribute(72, "Class", "py-2");
-                builder3.AddAttribute(73, "ChildContent", (RenderFragment)(builder4 => builder4.AddContent(74, _importDataMessage)));
-                builder3.CloseComponent();
+                item.OpenComponent<MudText>(69);
+                item.AddAttribute(70, "Typo", Typo.body1);
+                item.AddAttribute(71, "Color", Color.Warning);
+                item.AddAttribute(72, "Class", "py-2");
+                item.AddAttribute(73, "ChildContent", (RenderFragment)(text => text.AddContent(74, _importDataMessage)));
+                item.CloseComponent();
             }));
-            builder2.CloseComponent();
+            grid.CloseComponent();
         }));
         builder.CloseComponent();
 
@@ -174,94 +174,94 @@ public class ImportItems : PageBase
         if (_importItems.Any())
         {
             builder.OpenComponent<EditForm>(75);
-            builder.AddAttribute(76, "Model", (object)_importModel);
+            builder.AddAttribute(76, "Model", _importModel);
             builder.AddAttribute(77, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, DoImportData));
             builder.AddAttribute(78, "autocomplete", "off");
-            builder.AddAttribute(79, "ChildContent", (RenderFragment<EditContext>)(context => builder2 =>
+            builder.AddAttribute(79, "ChildContent", (RenderFragment<EditContext>)(context => form =>
             {
-                builder2.OpenComponent<DataAnnotationsValidator>(80);
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudCard>(82);
-                builder2.AddAttribute(83, "Class", "mt-4");
-                builder2.AddAttribute(84, "ChildContent", (RenderFragment)(builder3 =>
+                form.OpenComponent<DataAnnotationsValidator>(80);
+                form.CloseComponent();
+                form.OpenComponent<MudCard>(82);
+                form.AddAttribute(83, "Class", "mt-4");
+                form.AddAttribute(84, "ChildContent", (RenderFragment)(card =>
                 {
-                    builder3.OpenComponent<MudCardContent>(85);
-                    builder3.AddAttribute(86, "ChildContent", (RenderFragment)(builder4 =>
+                    card.OpenComponent<MudCardContent>(85);
+                    card.AddAttribute(86, "ChildContent", (RenderFragment)(content =>
                     {
-                        builder4.OpenComponent<MudGrid>(87);
-                        builder4.AddAttribute(88, "ChildContent", (RenderFragment)(builder5 =>
+                        content.OpenComponent<MudGrid>(87);
+                        content.AddAttribute(88, "ChildContent", (RenderFragment)(grid =>
                         {
-                            builder5.OpenComponent<MudItem>(89);
-                            builder5.AddAttribute(90, "xs", 12);
-                            builder5.AddAttribute(91, "md", 6);
-                            builder5.AddAttribute(92, "Class", "mt-3");
-                            builder5.AddAttribute(93, "ChildContent", (RenderFragment)(builder6 =>
+                            grid.OpenComponent<MudItem>(89);
+                            grid.AddAttribute(90, "xs", 12);
+                            grid.AddAttribute(91, "md", 6);
+                            grid.AddAttribute(92, "Class", "mt-3");
+                            grid.AddAttribute(93, "ChildContent", (RenderFragment)(item =>
                             {
-                                builder6.OpenComponent<MudSelect<Guid>>(94);
-                                builder6.AddAttribute(95, "Label", "Group");
-                                builder6.AddAttribute(96, "For", (Expression<Func<Guid>>)(() => _importModel.GroupId));
-                                builder6.AddAttribute(97, "Dense", true);
-                                builder6.AddAttribute(98, "Variant", Variant.Outlined);
-                                builder6.AddAttribute(99, "AnchorOrigin", Origin.BottomCenter);
-                                builder6.AddAttribute(100, "Value", _importModel.GroupId);
-                                builder6.AddAttribute(101, "ValueChanged", EventCallback.Factory.Create<Guid>(this, value => { _importModel.GroupId = value; }));
-                                builder6.AddAttribute(102, "ChildContent", (RenderFragment)(builder7 =>
+                                item.OpenComponent<MudSelect<Guid>>(94);
+                                item.AddAttribute(95, "Label", "Group");
+                                item.AddAttribute(96, "For", (Expression<Func<Guid>>)(() => _importModel.GroupId));
+                                item.AddAttribute(97, "Dense", true);
+                                item.AddAttribute(98, "Variant", Variant.Outlined);
+                                item.AddAttribute(99, "AnchorOrigin", Origin.BottomCenter);
+                                item.AddAttribute(100, "Value", _importModel.GroupId);
+                                item.AddAttribute(101, "ValueChanged", EventCallback.Factory.Create<Guid>(this, value => { _importModel.GroupId = value; }));
+                                item.AddAttribute(102, "ChildContent", (RenderFragment)(options =>
                                 {
-                                    builder7.OpenComponent<MudSelectItem<Guid>>(103);
+                                    options.OpenComponent<MudSelectItem<Guid>>(103);
                                     // Guid.Empty is the "[Without Group]" entry, which
                                     // DoImportData treats as no group.
-                                    builder7.AddAttribute(104, "Value", Guid.Empty);
-                                    builder7.AddAttribute(105, "ChildContent", (RenderFragment)(builder8 => builder8.AddContent(106, "[Without Group]")));
-                                    builder7.CloseComponent();
+                                    options.AddAttribute(104, "Value", Guid.Empty);
+                                    options.AddAttribute(105, "ChildContent", (RenderFragment)(option => option.AddContent(106, "[Without Group]")));
+                                    options.CloseComponent();
                                     foreach (var group in _groups)
                                     {
-                                        builder7.OpenComponent<MudSelectItem<Guid>>(107);
-                                        builder7.AddAttribute(108, "Value", group.Id);
-                                        builder7.AddAttribute(109, "ChildContent", (RenderFragment)(builder8 => builder8.AddContent(110, group.Name)));
-                                        builder7.CloseComponent();
+                                        options.OpenComponent<MudSelectItem<Guid>>(107);
+                                        options.AddAttribute(108, "Value", group.Id);
+                                        options.AddAttribute(109, "ChildContent", (RenderFragment)(option => option.AddContent(110, group.Name)));
+                                        options.CloseComponent();
                                     }
                                 }));
-                                builder6.CloseComponent();
+                                item.CloseComponent();
                             }));
-                            builder5.CloseComponent();
-                            builder5.OpenComponent<MudItem>(112);
-                            builder5.AddAttribute(113, "xs", 12);
-                            builder5.AddAttribute(114, "md", 6);
-                            builder5.AddAttribute(115, "Class", "mt-3");
-                            builder5.AddAttribute(116, "ChildContent", (RenderFragment)(builder6 =>
+                            grid.CloseComponent();
+                            grid.OpenComponent<MudItem>(112);
+                            grid.AddAttribute(113, "xs", 12);
+                            grid.AddAttribute(114, "md", 6);
+                            grid.AddAttribute(115, "Class", "mt-3");
+                            grid.AddAttribute(116, "ChildContent", (RenderFragment)(item =>
                             {
-                                builder6.OpenComponent<MudTextField<string>>(117);
-                                builder6.AddAttribute(118, "Variant", Variant.Outlined);
-                                builder6.AddAttribute(119, "Label", "Encryption key");
-                                builder6.AddAttribute(120, "For", (Expression<Func<string>>)(() => _importModel.EncryptionKey));
-                                builder6.AddAttribute(121, "InputType", InputType.Password);
+                                item.OpenComponent<MudTextField<string>>(117);
+                                item.AddAttribute(118, "Variant", Variant.Outlined);
+                                item.AddAttribute(119, "Label", "Encryption key");
+                                item.AddAttribute(120, "For", (Expression<Func<string>>)(() => _importModel.EncryptionKey));
+                                item.AddAttribute(121, "InputType", InputType.Password);
                                 // "new-password" is used so the browser does not autofill a saved
                                 // login password into the encryption key field.
-                                builder6.AddAttribute(122, "autocomplete", "new-password");
-                                builder6.AddAttribute(123, "Value", _importModel.EncryptionKey);
-                                builder6.AddAttribute(124, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _importModel.EncryptionKey = value; }));
-                                builder6.CloseComponent();
+                                item.AddAttribute(122, "autocomplete", "new-password");
+                                item.AddAttribute(123, "Value", _importModel.EncryptionKey);
+                                item.AddAttribute(124, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _importModel.EncryptionKey = value; }));
+                                item.CloseComponent();
                             }));
-                            builder5.CloseComponent();
+                            grid.CloseComponent();
                         }));
-                        builder4.CloseComponent();
+                        content.CloseComponent();
                     }));
-                    builder3.CloseComponent();
-                    builder3.OpenComponent<MudCardActions>(126);
-                    builder3.AddAttribute(127, "ChildContent", (RenderFragment)(builder4 =>
+                    card.CloseComponent();
+                    card.OpenComponent<MudCardActions>(126);
+                    card.AddAttribute(127, "ChildContent", (RenderFragment)(actions =>
                     {
-                        builder4.OpenComponent<MudButton>(128);
-                        builder4.AddAttribute(129, "ButtonType", ButtonType.Submit);
-                        builder4.AddAttribute(130, "Variant", Variant.Filled);
-                        builder4.AddAttribute(131, "Color", Color.Primary);
-                        builder4.AddAttribute(132, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M5,20h14v-2H5V20z M5,10h4v6h6v-6h4l-7-7L5,10z\"/></g>");
-                        builder4.AddAttribute(133, "Class", "ms-2 mb-4");
-                        builder4.AddAttribute(134, "ChildContent", (RenderFragment)(builder5 => builder5.AddContent(135, "Import valid records")));
-                        builder4.CloseComponent();
+                        actions.OpenComponent<MudButton>(128);
+                        actions.AddAttribute(129, "ButtonType", ButtonType.Submit);
+                        actions.AddAttribute(130, "Variant", Variant.Filled);
+                        actions.AddAttribute(131, "Color", Color.Primary);
+                        actions.AddAttribute(132, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M5,20h14v-2H5V20z M5,10h4v6h6v-6h4l-7-7L5,10z\"/></g>");
+                        actions.AddAttribute(133, "Class", "ms-2 mb-4");
+                        actions.AddAttribute(134, "ChildContent", (RenderFragment)(button => button.AddContent(135, "Import valid records")));
+                        actions.CloseComponent();
                     }));
-                    builder3.CloseComponent();
+                    card.CloseComponent();
                 }));
-                builder2.CloseComponent();
+                form.CloseComponent();
             }));
             builder.CloseComponent();
         }
@@ -275,47 +275,47 @@ public class ImportItems : PageBase
             builder.AddAttribute(140, "Color", Color.Secondary);
             builder.AddAttribute(141, "Typo", Typo.h5);
             builder.AddAttribute(142, "Class", "mt-3 mb-2");
-            builder.AddAttribute(143, "ChildContent", (RenderFragment)(builder2 => builder2.AddContent(144, "Preview import data")));
+            builder.AddAttribute(143, "ChildContent", (RenderFragment)(text => text.AddContent(144, "Preview import data")));
             builder.CloseComponent();
             builder.OpenComponent<MudTable<ImportItem>>(146);
-            builder.AddAttribute(147, "Items", (IEnumerable<ImportItem>)_importItems);
+            builder.AddAttribute(147, "Items", _importItems);
             builder.AddAttribute(148, "Dense", false);
             builder.AddAttribute(149, "Hover", true);
             builder.AddAttribute(150, "Bordered", false);
             builder.AddAttribute(151, "Striped", true);
-            builder.AddAttribute(152, "HeaderContent", (RenderFragment)(builder2 =>
+            builder.AddAttribute(152, "HeaderContent", (RenderFragment)(header =>
             {
-                builder2.OpenComponent<MudTh>(153);
-                builder2.AddAttribute(154, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(155, "URL/Address")));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTh>(157);
-                builder2.AddAttribute(158, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(159, "UserName")));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTh>(161);
-                builder2.AddAttribute(162, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(163, "Label")));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTh>(165);
-                builder2.AddAttribute(166, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(167, "Description")));
-                builder2.CloseComponent();
+                header.OpenComponent<MudTh>(153);
+                header.AddAttribute(154, "ChildContent", (RenderFragment)(cell => cell.AddContent(155, "URL/Address")));
+                header.CloseComponent();
+                header.OpenComponent<MudTh>(157);
+                header.AddAttribute(158, "ChildContent", (RenderFragment)(cell => cell.AddContent(159, "UserName")));
+                header.CloseComponent();
+                header.OpenComponent<MudTh>(161);
+                header.AddAttribute(162, "ChildContent", (RenderFragment)(cell => cell.AddContent(163, "Label")));
+                header.CloseComponent();
+                header.OpenComponent<MudTh>(165);
+                header.AddAttribute(166, "ChildContent", (RenderFragment)(cell => cell.AddContent(167, "Description")));
+                header.CloseComponent();
             }));
-            builder.AddAttribute(168, "RowTemplate", (RenderFragment<ImportItem>)(context => builder2 =>
+            builder.AddAttribute(168, "RowTemplate", (RenderFragment<ImportItem>)(context => row =>
             {
-                builder2.OpenComponent<MudTd>(169);
-                builder2.AddAttribute(170, "DataLabel", "URL/Address");
-                builder2.AddAttribute(171, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(172, context.Address)));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTd>(174);
-                builder2.AddAttribute(175, "DataLabel", "UserName");
-                builder2.AddAttribute(176, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(177, context.UserName)));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTd>(179);
-                builder2.AddAttribute(180, "DataLabel", "Label");
-                builder2.AddAttribute(181, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(182, context.Label)));
-                builder2.CloseComponent();
-                builder2.OpenComponent<MudTd>(184);
-                builder2.AddAttribute(185, "DataLabel", "Description");
-                builder2.AddAttribute(186, "ChildContent", (RenderFragment)(builder3 => builder3.AddContent(187, context.Description)));
-                builder2.CloseComponent();
+                row.OpenComponent<MudTd>(169);
+                row.AddAttribute(170, "DataLabel", "URL/Address");
+                row.AddAttribute(171, "ChildContent", (RenderFragment)(cell => cell.AddContent(172, context.Address)));
+                row.CloseComponent();
+                row.OpenComponent<MudTd>(174);
+                row.AddAttribute(175, "DataLabel", "UserName");
+                row.AddAttribute(176, "ChildContent", (RenderFragment)(cell => cell.AddContent(177, context.UserName)));
+                row.CloseComponent();
+                row.OpenComponent<MudTd>(179);
+                row.AddAttribute(180, "DataLabel", "Label");
+                row.AddAttribute(181, "ChildContent", (RenderFragment)(cell => cell.AddContent(182, context.Label)));
+                row.CloseComponent();
+                row.OpenComponent<MudTd>(184);
+                row.AddAttribute(185, "DataLabel", "Description");
+                row.AddAttribute(186, "ChildContent", (RenderFragment)(cell => cell.AddContent(187, context.Description)));
+                row.CloseComponent();
             }));
             builder.CloseComponent();
         }

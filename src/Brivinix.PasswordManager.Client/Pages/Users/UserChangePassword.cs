@@ -9,7 +9,7 @@ using Brivinix.PasswordManager.Shared.Models;
 using MudBlazor;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.CompilerServices;
+using Brivinix.PasswordManager.Client.Components.Global;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using System;
@@ -178,115 +178,105 @@ public class UserChangePassword : PageBase
     /// method, and never make them depend on runtime values. Otherwise the renderer rebuilds
     /// subtrees instead of updating them, and typed input can be lost.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-        RenderTreeBuilder __builder2 = __builder;
         // Nothing renders for unauthenticated users, which matches the early return in
         // OnInitializedAsync.
         if (_isAuthenticated)
         {
-            __builder2.OpenComponent<Brivinix.PasswordManager.Client.Components.Global.SectionTitle>(0);
-            __builder2.AddAttribute(1, "ShowConnectionStatus", (object)RuntimeHelpers.TypeCheck<bool>(true));
-            __builder2.AddAttribute(2, "Loader", (object)RuntimeHelpers.TypeCheck<bool>(_loading));
-            __builder2.AddAttribute(3, "BackActionUrl", (object)RuntimeHelpers.TypeCheck<string>("/users"));
-            __builder2.AddAttribute(4, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder3 =>
+            __builder.OpenComponent<SectionTitle>(0);
+            __builder.AddAttribute(1, "ShowConnectionStatus", true);
+            __builder.AddAttribute(2, "Loader", _loading);
+            __builder.AddAttribute(3, "BackActionUrl", ParentRoute);
+            __builder.AddAttribute(4, "ChildContent", (RenderFragment)(__builder4 =>
             {
-                RenderTreeBuilder __builder4 = __builder3;
-                __builder4.AddContent(5, (object)"Change User Password");
+                __builder4.AddContent(5, "Change User Password");
             }));
-            __builder2.CloseComponent();
-            __builder2.AddMarkupContent(6, "\n    ");
-            __builder2.OpenComponent<MudBlazor.MudGrid>(7);
-            __builder2.AddAttribute(8, "Class", (object)"d-flex align-center justify-center my-1");
-            __builder2.AddAttribute(9, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder3 =>
+            __builder.CloseComponent();
+            __builder.AddMarkupContent(6, "\n    ");
+            __builder.OpenComponent<MudGrid>(7);
+            __builder.AddAttribute(8, "Class", "d-flex align-center justify-center my-1");
+            __builder.AddAttribute(9, "ChildContent", (RenderFragment)(__builder4 =>
             {
-                RenderTreeBuilder __builder4 = __builder3;
-                __builder4.OpenComponent<MudBlazor.MudItem>(10);
-                __builder4.AddAttribute(11, "xs", (object)RuntimeHelpers.TypeCheck<int>(12));
-                __builder4.AddAttribute(12, "md", (object)RuntimeHelpers.TypeCheck<int>(4));
-                __builder4.AddAttribute(13, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder5 =>
+                __builder4.OpenComponent<MudItem>(10);
+                __builder4.AddAttribute(11, "xs", 12);
+                __builder4.AddAttribute(12, "md", 4);
+                __builder4.AddAttribute(13, "ChildContent", (RenderFragment)(__builder6 =>
                 {
-                    RenderTreeBuilder __builder6 = __builder5;
                     __builder6.OpenComponent<EditForm>(14);
-                    __builder6.AddAttribute(15, "Model", (object)RuntimeHelpers.TypeCheck<object>((object)_model));
+                    __builder6.AddAttribute(15, "Model", _model);
                     // The submit only fires after DataAnnotationsValidator passes, and SubmitForm
                     // then repeats its own checks on top of that.
-                    __builder6.AddAttribute(16, "OnValidSubmit", (object)RuntimeHelpers.TypeCheck<EventCallback<EditContext>>(EventCallback.Factory.Create<EditContext>((object)this, new Func<Task>(SubmitForm))));
+                    __builder6.AddAttribute(16, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SubmitForm));
                     // This asks the browser not to offer saved credentials for the administrator's
                     // own account on this form.
-                    __builder6.AddAttribute(17, "autocomplete", (object)"off");
-                    __builder6.AddAttribute(18, "ChildContent", (MulticastDelegate)(RenderFragment<EditContext>)(context =>
+                    __builder6.AddAttribute(17, "autocomplete", "off");
+                    __builder6.AddAttribute(18, "ChildContent", (RenderFragment<EditContext>)(context =>
                     {
-                        return (RenderFragment)(__builder5 =>
+                        return (RenderFragment)(__builder6 =>
                         {
-                            RenderTreeBuilder __builder6 = __builder5;
                             __builder6.OpenComponent<DataAnnotationsValidator>(19);
                             __builder6.CloseComponent();
                             __builder6.AddMarkupContent(20, "\n                ");
-                            __builder6.OpenComponent<MudBlazor.MudCard>(21);
-                            __builder6.AddAttribute(22, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder7 =>
+                            __builder6.OpenComponent<MudCard>(21);
+                            __builder6.AddAttribute(22, "ChildContent", (RenderFragment)(__builder8 =>
                             {
-                                RenderTreeBuilder __builder8 = __builder7;
-                                __builder8.OpenComponent<MudBlazor.MudCardHeader>(23);
-                                __builder8.AddAttribute(24, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder9 =>
+                                __builder8.OpenComponent<MudCardHeader>(23);
+                                __builder8.AddAttribute(24, "ChildContent", (RenderFragment)(__builder10 =>
                                 {
-                                    RenderTreeBuilder __builder10 = __builder9;
-                                    __builder10.AddContent(25, (object)this._user);
+                                    __builder10.AddContent(25, _user);
                                 }));
                                 __builder8.CloseComponent();
                                 __builder8.AddMarkupContent(26, "\n                    ");
-                                __builder8.OpenComponent<MudBlazor.MudCardContent>(27);
-                                __builder8.AddAttribute(28, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder9 =>
+                                __builder8.OpenComponent<MudCardContent>(27);
+                                __builder8.AddAttribute(28, "ChildContent", (RenderFragment)(__builder10 =>
                                 {
-                                    RenderTreeBuilder __builder10 = __builder9;
-                                    __builder10.OpenComponent<MudBlazor.MudTextField<string>>(29);
-                                    __builder10.AddAttribute(30, "Variant", (object)RuntimeHelpers.TypeCheck<Variant>(Variant.Outlined));
-                                    __builder10.AddAttribute(31, "Label", (object)"New password");
-                                    __builder10.AddAttribute(32, "For", (object)RuntimeHelpers.TypeCheck<Expression<Func<string>>>(() => this._model.NewPassword));
-                                    __builder10.AddAttribute(33, "Class", (object)"mt-3");
-                                    __builder10.AddAttribute(34, "InputType", (object)RuntimeHelpers.TypeCheck<InputType>(InputType.Password));
+                                    __builder10.OpenComponent<MudTextField<string>>(29);
+                                    __builder10.AddAttribute(30, "Variant", Variant.Outlined);
+                                    __builder10.AddAttribute(31, "Label", "New password");
+                                    __builder10.AddAttribute(32, "For", (Expression<Func<string>>)(() => _model.NewPassword));
+                                    __builder10.AddAttribute(33, "Class", "mt-3");
+                                    __builder10.AddAttribute(34, "InputType", InputType.Password);
                                     // "new-password" lets the browser suggest a fresh password
                                     // instead of filling in a stored one.
-                                    __builder10.AddAttribute(35, "autocomplete", (object)"new-password");
-                                    __builder10.AddAttribute(36, "Value", (object)RuntimeHelpers.TypeCheck<string>(this._model.NewPassword));
+                                    __builder10.AddAttribute(35, "autocomplete", "new-password");
+                                    __builder10.AddAttribute(36, "Value", _model.NewPassword);
                                     // Two-way binding writes straight into _model, so the values
                                     // SubmitForm checks are always what was last typed.
-                                    __builder10.AddAttribute(37, "ValueChanged", (object)RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>((object)this, RuntimeHelpers.CreateInferredEventCallback((object)this, __value => this._model.NewPassword = __value, this._model.NewPassword))));
+                                    __builder10.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => _model.NewPassword = __value));
                                     __builder10.CloseComponent();
                                     __builder10.AddMarkupContent(38, "\n                        ");
-                                    __builder10.OpenComponent<MudBlazor.MudTextField<string>>(39);
-                                    __builder10.AddAttribute(40, "Variant", (object)RuntimeHelpers.TypeCheck<Variant>(Variant.Outlined));
-                                    __builder10.AddAttribute(41, "Label", (object)"Confirm password");
-                                    __builder10.AddAttribute(42, "For", (object)RuntimeHelpers.TypeCheck<Expression<Func<string>>>(() => this._model.ConfirmPassword));
-                                    __builder10.AddAttribute(43, "Class", (object)"mt-3");
-                                    __builder10.AddAttribute(44, "InputType", (object)RuntimeHelpers.TypeCheck<InputType>(InputType.Password));
-                                    __builder10.AddAttribute(45, "autocomplete", (object)"new-password");
-                                    __builder10.AddAttribute(46, "Value", (object)RuntimeHelpers.TypeCheck<string>(this._model.ConfirmPassword));
-                                    __builder10.AddAttribute(47, "ValueChanged", (object)RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>((object)this, RuntimeHelpers.CreateInferredEventCallback((object)this, __value => this._model.ConfirmPassword = __value, this._model.ConfirmPassword))));
+                                    __builder10.OpenComponent<MudTextField<string>>(39);
+                                    __builder10.AddAttribute(40, "Variant", Variant.Outlined);
+                                    __builder10.AddAttribute(41, "Label", "Confirm password");
+                                    __builder10.AddAttribute(42, "For", (Expression<Func<string>>)(() => _model.ConfirmPassword));
+                                    __builder10.AddAttribute(43, "Class", "mt-3");
+                                    __builder10.AddAttribute(44, "InputType", InputType.Password);
+                                    __builder10.AddAttribute(45, "autocomplete", "new-password");
+                                    __builder10.AddAttribute(46, "Value", _model.ConfirmPassword);
+                                    __builder10.AddAttribute(47, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => _model.ConfirmPassword = __value));
                                     __builder10.CloseComponent();
                                     __builder10.AddMarkupContent(48, "\n                        ");
-                                    __builder10.OpenComponent<Brivinix.PasswordManager.Client.Components.Global.ErrorsList>(49);
+                                    __builder10.OpenComponent<ErrorsList>(49);
                                     // The same list instance that SubmitForm fills is passed here,
                                     // so messages show up on the next render after the submit.
-                                    __builder10.AddAttribute(50, "Errors", (object)RuntimeHelpers.TypeCheck<List<string>>(this._errors));
+                                    __builder10.AddAttribute(50, "Errors", _errors);
                                     __builder10.CloseComponent();
                                 }));
                                 __builder8.CloseComponent();
                                 __builder8.AddMarkupContent(51, "\n                    ");
-                                __builder8.OpenComponent<MudBlazor.MudCardActions>(52);
-                                __builder8.AddAttribute(53, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder9 =>
+                                __builder8.OpenComponent<MudCardActions>(52);
+                                __builder8.AddAttribute(53, "ChildContent", (RenderFragment)(__builder10 =>
                                 {
-                                    RenderTreeBuilder __builder10 = __builder9;
-                                    __builder10.OpenComponent<MudBlazor.MudButton>(54);
-                                    __builder10.AddAttribute(55, "ButtonType", (object)RuntimeHelpers.TypeCheck<ButtonType>(ButtonType.Submit));
-                                    __builder10.AddAttribute(56, "Variant", (object)RuntimeHelpers.TypeCheck<Variant>(Variant.Filled));
-                                    __builder10.AddAttribute(57, "Color", (object)RuntimeHelpers.TypeCheck<Color>(Color.Primary));
-                                    __builder10.AddAttribute(58, "StartIcon", (object)RuntimeHelpers.TypeCheck<string>("<g><path d=\"M0,0h24v24H0V0z\" fill=\"none\"/></g><g><g><path d=\"M2,17h20v2H2V17z M3.15,12.95L4,11.47l0.85,1.48l1.3-0.75L5.3,10.72H7v-1.5H5.3l0.85-1.47L4.85,7L4,8.47L3.15,7l-1.3,0.75 L2.7,9.22H1v1.5h1.7L1.85,12.2L3.15,12.95z M9.85,12.2l1.3,0.75L12,11.47l0.85,1.48l1.3-0.75l-0.85-1.48H15v-1.5h-1.7l0.85-1.47 L12.85,7L12,8.47L11.15,7l-1.3,0.75l0.85,1.47H9v1.5h1.7L9.85,12.2z M23,9.22h-1.7l0.85-1.47L20.85,7L20,8.47L19.15,7l-1.3,0.75 l0.85,1.47H17v1.5h1.7l-0.85,1.48l1.3,0.75L20,11.47l0.85,1.48l1.3-0.75l-0.85-1.48H23V9.22z\"/></g></g>"));
-                                    __builder10.AddAttribute(59, "Class", (object)"ms-2 mb-4");
-                                    __builder10.AddAttribute(60, "ChildContent", (MulticastDelegate)(RenderFragment)(__builder11 =>
+                                    __builder10.OpenComponent<MudButton>(54);
+                                    __builder10.AddAttribute(55, "ButtonType", ButtonType.Submit);
+                                    __builder10.AddAttribute(56, "Variant", Variant.Filled);
+                                    __builder10.AddAttribute(57, "Color", Color.Primary);
+                                    __builder10.AddAttribute(58, "StartIcon", "<g><path d=\"M0,0h24v24H0V0z\" fill=\"none\"/></g><g><g><path d=\"M2,17h20v2H2V17z M3.15,12.95L4,11.47l0.85,1.48l1.3-0.75L5.3,10.72H7v-1.5H5.3l0.85-1.47L4.85,7L4,8.47L3.15,7l-1.3,0.75 L2.7,9.22H1v1.5h1.7L1.85,12.2L3.15,12.95z M9.85,12.2l1.3,0.75L12,11.47l0.85,1.48l1.3-0.75l-0.85-1.48H15v-1.5h-1.7l0.85-1.47 L12.85,7L12,8.47L11.15,7l-1.3,0.75l0.85,1.47H9v1.5h1.7L9.85,12.2z M23,9.22h-1.7l0.85-1.47L20.85,7L20,8.47L19.15,7l-1.3,0.75 l0.85,1.47H17v1.5h1.7l-0.85,1.48l1.3,0.75L20,11.47l0.85,1.48l1.3-0.75l-0.85-1.48H23V9.22z\"/></g></g>");
+                                    __builder10.AddAttribute(59, "Class", "ms-2 mb-4");
+                                    __builder10.AddAttribute(60, "ChildContent", (RenderFragment)(__builder12 =>
                                     {
-                                        RenderTreeBuilder __builder12 = __builder11;
-                                        __builder12.AddContent(61, (object)"Submit");
+                                        __builder12.AddContent(61, "Submit");
                                     }));
                                     __builder10.CloseComponent();
                                 }));
@@ -299,7 +289,7 @@ public class UserChangePassword : PageBase
                 }));
                 __builder4.CloseComponent();
             }));
-            __builder2.CloseComponent();
+            __builder.CloseComponent();
         }
     }
 }
