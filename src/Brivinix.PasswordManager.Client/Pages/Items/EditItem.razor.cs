@@ -219,35 +219,35 @@ public class EditItem
     /// </summary>
     private async Task<string> GetDecryptedPassword(AppItem item)
     {
-        var password = _encryptionService.LoadCurrentEncryptionKey(item.GroupId);
-        if (string.IsNullOrEmpty(password))
+        var currentEncryptionKey = _encryptionService.LoadCurrentEncryptionKey(item.GroupId);
+        if (string.IsNullOrEmpty(currentEncryptionKey))
         {
-            var options = new DialogParameters
+            var parameters = new DialogParameters
             {
                 { "Item", item},
             };
-            var maxWith = new DialogOptions
+            var options = new DialogOptions
             {
                 CloseButton = true,
             };
             // A null GroupId means the personal key. Otherwise the group name is used in the
             // title, falling back to "Group".
             var title = item.GroupId == null ? "Personal encryption key" : $"{item.Group?.Name ?? "Group"} encryption key";
-            var resultDialog = await _dialogService.Show<MudEncryptionKeyInputDialog>(title, options, maxWith).Result;
-            if (resultDialog.Canceled)
+            var dialogResult = await _dialogService.Show<MudEncryptionKeyInputDialog>(title, parameters, options).Result;
+            if (dialogResult.Canceled)
             {
                 return string.Empty;
             }
 
-            if (resultDialog.Data is not string encryptionKey || string.IsNullOrEmpty(encryptionKey))
+            if (dialogResult.Data is not string encryptionKey || string.IsNullOrEmpty(encryptionKey))
             {
                 throw new Exception("Invalid Encryption Key data");
             }
-            password = encryptionKey;
+            currentEncryptionKey = encryptionKey;
         }
 
         // Decrypts with the item's original ciphertext and its old key, not with the key just
         // entered on the form.
-        return await _encryptionService.DecryptPassword(item.Password, password);
+        return await _encryptionService.DecryptPassword(item.Password, currentEncryptionKey);
     }
 }

@@ -364,13 +364,13 @@ public class ImportItems : PageBase
             // result section below renders only when this message is non-empty.
             _importDataMessage = !_importItems.Any() ? $"No valid records found in file {e.File.Name} ({totalRecords} total records)" : $"{_importItems.Count.ToString()} valid records found in file {e.File.Name} (from {totalRecords} total records)";
         }
-        catch (UserErrorException e1)
+        catch (UserErrorException ex)
         {
-            _errorMessage = e1.Message;
+            _errorMessage = ex.Message;
         }
-        catch (Exception e2)
+        catch (Exception ex)
         {
-            _appSession.ConsoleLog(e2, true);
+            _appSession.ConsoleLog(ex, true);
             // User errors show their own text; anything else is logged to the console and replaced
             // with a generic message so parser details are not shown.
             _errorMessage = "Invalid file and/or content!";
@@ -496,7 +496,7 @@ public class ImportItems : PageBase
 
                 // Only the password is encrypted; address, user name, label and description go
                 // into the payload as plain values.
-                var psw = await _encryptionService.EncryptPassword(item.Password, _importModel.EncryptionKey);
+                var encryptedPassword = await _encryptionService.EncryptPassword(item.Password, _importModel.EncryptionKey);
                 payload.Add(new AppItem
                 {
                     Id = id,
@@ -505,12 +505,12 @@ public class ImportItems : PageBase
                     GroupId = groupId,
                     Address = item.Address,
                     UserName = item.UserName ?? string.Empty,
-                    Password = psw,
+                    Password = encryptedPassword,
                     Label = item.Label ?? string.Empty,
                     Description = item.Description,
                     EncryptionHash = encryptionHash,
                     CreatedAt = item.CreatedAt?.ToUniversalTime() ?? DateTime.UtcNow,
-                    LastModified = item.LastModified?.ToUniversalTime() ?? null,
+                    LastModified = item.LastModified?.ToUniversalTime(),
                 }.UpdateHash());
             }
 
@@ -529,17 +529,17 @@ public class ImportItems : PageBase
             _importModel.GroupId = Guid.Empty;
             _importModel.EncryptionKey = string.Empty;
         }
-        catch (UserErrorException e1)
+        catch (UserErrorException e)
         {
-            _errorMessage = e1.Message;
+            _errorMessage = e.Message;
         }
         catch (OfflineException)
         {
             _errorMessage = "This operation cannot be performed while offline!";
         }
-        catch (Exception e2)
+        catch (Exception e)
         {
-            _appSession.ConsoleLog(e2, true);
+            _appSession.ConsoleLog(e, true);
             _errorMessage = "Unable to import data!";
         }
         finally
@@ -591,17 +591,17 @@ public class ImportItems : PageBase
             // generic export error is shown.
             await _jsRuntime.InvokeVoidAsync("downloadFileFromByteArray", "PasswordsImportSample.CSV", bytes);
         }
-        catch (UserErrorException e1)
+        catch (UserErrorException e)
         {
-            _errorMessage = e1.Message;
+            _errorMessage = e.Message;
         }
         catch (OfflineException)
         {
             _errorMessage = "This operation cannot be performed while offline!";
         }
-        catch (Exception e2)
+        catch (Exception e)
         {
-            _appSession.ConsoleLog(e2, true);
+            _appSession.ConsoleLog(e, true);
             _errorMessage = "Unable to export data!";
         }
         finally

@@ -193,13 +193,13 @@ public class UsersList
             // An empty Guid skips straight to the reload in finally and deletes nothing.
             if (userId != Guid.Empty)
             {
-                var options = new DialogParameters
+                var parameters = new DialogParameters
                 {
                     { "Message", "Are you sure you want to delete selected user?" },
                     { "ConfirmLabel", "Delete"},
                     { "Color", Color.Error},
                 };
-                var dialog = _dialogService.Show<MudConfirmActionDialog>("Confirm user delete", options);
+                var dialog = _dialogService.Show<MudConfirmActionDialog>("Confirm user delete", parameters);
                 // The user is deleted only after the dialog returns without being cancelled.
                 var result = await dialog.Result;
                 if (result.Canceled)
