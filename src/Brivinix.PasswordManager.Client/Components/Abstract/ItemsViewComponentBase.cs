@@ -83,8 +83,7 @@ public class ItemsViewComponentBase : LoaderBase
                 {
                     return;
                 }
-                // Non-null here because the decryption above succeeded.
-                text = item.DecryptedPassword!;
+                text = item.DecryptedPassword;
                 break;
             case CopyableFields.UserName:
                 if(string.IsNullOrEmpty(item.Item.UserName)){

@@ -44,7 +44,7 @@ public partial class AddGroup : PageBase
             // Only the SHA-256 hash of the key is stored on the model; a null result becomes empty
             // and is rejected below.
             _model.EncryptionHash = HashProvider.ComputeSha256(_model.EncryptionKey) ?? string.Empty;
-            if (string.IsNullOrEmpty(_model.EncryptionHash!))
+            if (string.IsNullOrEmpty(_model.EncryptionHash))
                 throw new Exception("Unable to compute encryption hash!");
             // The client assigns the new group's id and owner before inserting.
             _model.Id = Guid.NewGuid();

@@ -23,11 +23,11 @@ public class GroupUsers : PageBase
     [Parameter]
     public Guid Id { get; set; }
     [Inject]
-    private AccountEndpoint? _accountEndpoint { get; set; }
+    private AccountEndpoint _accountEndpoint { get; set; } = null!;
     [Inject]
-    private GroupsEndpoint? _groupsEndpoint { get; set; }
+    private GroupsEndpoint _groupsEndpoint { get; set; } = null!;
     [Inject]
-    private IAppSession? _appSession { get; set; }
+    private IAppSession _appSession { get; set; } = null!;
         
     /// <summary>
     /// Starts as an empty object so the title can read _group.Name before the group has loaded.
@@ -222,7 +222,7 @@ public class GroupUsers : PageBase
         }
         // Loading is started here, before the group fetch, and stays open through LoadData.
         LoadingStart(false, true);
-        var record = await _groupsEndpoint?.GetById(Id)!;
+        var record = await _groupsEndpoint.GetById(Id);
         // An unknown group also sends the user back to the group list.
         if (record == null)
         {
@@ -243,8 +243,8 @@ public class GroupUsers : PageBase
 
         // All users are loaded first, then this group's memberships; together they decide which
         // button each row gets.
-        _items = (await _accountEndpoint?.GetUsers()!)!.ToList();
-        _assignedItems = (await _groupsEndpoint?.GetGroupUsers(Id)!)!.ToList();
+        _items = (await _accountEndpoint.GetUsers()).ToList();
+        _assignedItems = (await _groupsEndpoint.GetGroupUsers(Id)).ToList();
 
         LoadingEnd(false);
     }
@@ -263,7 +263,7 @@ public class GroupUsers : PageBase
         try
         {
             var record = new AppUserGroup { UserId = userId, GroupId = _group.Id };
-            var result = await _groupsEndpoint?.AddUserGroup(record)!;
+            var result = await _groupsEndpoint.AddUserGroup(record);
             if (result)
             {
                 // The local list is updated instead of reloading everything, so the row switches
@@ -283,7 +283,7 @@ public class GroupUsers : PageBase
         }
         catch (Exception e)
         {
-            _appSession?.ConsoleLog(e, true);
+            _appSession.ConsoleLog(e, true);
             _errors.Add("Error assigning user!");
         }
         finally
@@ -305,11 +305,11 @@ public class GroupUsers : PageBase
         _errors.Clear();
         try
         {
-            var result = await _groupsEndpoint?.RemoveUserGroup(new AppUserGroup
+            var result = await _groupsEndpoint.RemoveUserGroup(new AppUserGroup
             {
                 UserId = userId,
                 GroupId = _group.Id
-            })!;
+            });
             if (result)
             {
                 // Matching on UserId alone is enough because every row in _assignedItems belongs
@@ -333,7 +333,7 @@ public class GroupUsers : PageBase
         }
         catch (Exception e)
         {
-            _appSession?.ConsoleLog(e, true);
+            _appSession.ConsoleLog(e, true);
             _errors.Add("Error assigning user!");
         }
         finally

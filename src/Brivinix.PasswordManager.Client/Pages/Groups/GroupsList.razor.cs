@@ -21,9 +21,9 @@ public class GroupsList : PageBase
     private const string KeyIcon = "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M21,10h-8.35C11.83,7.67,9.61,6,7,6c-3.31,0-6,2.69-6,6s2.69,6,6,6c2.61,0,4.83-1.67,5.65-4H13l2,2l2-2l2,2l4-4.04L21,10z M7,15c-1.65,0-3-1.35-3-3c0-1.65,1.35-3,3-3s3,1.35,3,3C10,13.65,8.65,15,7,15z\"/></g>";
     private const string DeleteIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>";
 
-    [Inject] private IAppSession? _appSession { get; set; }
-    [Inject] private GroupsEndpoint? _groupsEndpoint { get; set; }
-    [Inject] private IDialogService? _dialogService { get; set; }
+    [Inject] private IAppSession _appSession { get; set; } = null!;
+    [Inject] private GroupsEndpoint _groupsEndpoint { get; set; } = null!;
+    [Inject] private IDialogService _dialogService { get; set; } = null!;
 
     private List<AppGroup> _items = new();
 
@@ -130,7 +130,7 @@ public class GroupsList : PageBase
         // When LoadingStart returns true, the method returns without fetching, so _items keeps its
         // previous contents.
         if (LoadingStart(skipLoadingValidation, onInit)) return;
-        _items = (await _groupsEndpoint!.Get(true)).ToList();
+        _items = (await _groupsEndpoint.Get(true)).ToList();
         LoadingEnd();
     }
 
@@ -149,19 +149,19 @@ public class GroupsList : PageBase
                 { "ConfirmLabel", "Delete" },
                 { "Color", Color.Error }
             };
-            var dialogResult = await _dialogService!
+            var dialogResult = await _dialogService
                 .Show<MudConfirmActionDialog>("Confirm group delete", dialogParameters).Result;
             if (dialogResult.Canceled) return;
             // Checks that the group still exists before deleting, for example if it was removed
             // since the list was loaded. The finally block then reloads the list either way.
-            if (await _groupsEndpoint!.GetById(groupId) == null) return;
+            if (await _groupsEndpoint.GetById(groupId) == null) return;
             await _groupsEndpoint.DeleteGroup(groupId);
         }
         catch (Exception e)
         {
             // The exception is logged rather than rethrown, so a failed delete still reaches the
             // reload in the finally block.
-            _appSession!.ConsoleLog(e, true);
+            _appSession.ConsoleLog(e, true);
         }
         finally
         {
@@ -176,7 +176,7 @@ public class GroupsList : PageBase
     private async Task SyncData()
     {
         if (LoadingStart()) return;
-        await _groupsEndpoint!.SyncData();
+        await _groupsEndpoint.SyncData();
         await LoadData(skipLoadingValidation: true);
     }
 }

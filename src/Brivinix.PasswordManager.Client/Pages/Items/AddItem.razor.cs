@@ -89,7 +89,7 @@ public class AddItem
             _item.UserId = _appSession.CurrentUserId;
             if (await _itemsEndpoint.InsertItem(_item.GetAppItem()))
             {
-                _navigationManager.NavigateTo("/");
+                _navigationManager.NavigateTo(ParentRoute);
             }
             else
             {
