@@ -99,7 +99,7 @@ public class EditItem
         {
             return;
         }
-        _parentRoute = $"/{ReturnPath}/{Id.ToString()}";
+        _parentRoute = $"/{ReturnPath}/{Id}";
     }
 
     protected override async Task OnInitializedAsync()

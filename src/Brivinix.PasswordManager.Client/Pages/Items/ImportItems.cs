@@ -362,7 +362,7 @@ public class ImportItems : PageBase
             var totalRecords = await ProcessUploadedFileAsync(e.File);
             // The message is always set after parsing, even with zero valid rows, because the
             // result section below renders only when this message is non-empty.
-            _importDataMessage = !_importItems.Any() ? $"No valid records found in file {e.File.Name} ({totalRecords} total records)" : $"{_importItems.Count.ToString()} valid records found in file {e.File.Name} (from {totalRecords} total records)";
+            _importDataMessage = !_importItems.Any() ? $"No valid records found in file {e.File.Name} ({totalRecords} total records)" : $"{_importItems.Count} valid records found in file {e.File.Name} (from {totalRecords} total records)";
         }
         catch (UserErrorException ex)
         {
@@ -399,7 +399,7 @@ public class ImportItems : PageBase
         // limit because it throws on its own if the stream exceeds maxAllowedSize.
         if (file.Size > MaxFileSize)
         {
-            throw new UserErrorException($"\"{file.Name}\" is too big. Max file size is {MaxFileSize.ToString()} bytes.");
+            throw new UserErrorException($"\"{file.Name}\" is too big. Max file size is {MaxFileSize} bytes.");
         }
 
         using var reader = new StreamReader(file.OpenReadStream(maxAllowedSize: MaxFileSize));
